@@ -1,0 +1,40 @@
+using DaldeRel.Extentions;
+using LiteDB;
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace DaldeRel.Extentions
+{
+    public static class DateExtention
+    {
+        public static string ToLogTimeString(this DateTime ltime)
+        {
+            return "[" + ltime.ToString("dd.MM HH:mm:ss") + "]";
+        }
+
+    }
+    public static class FileInfoExtention
+    {
+        public static bool IsFileLocked(this FileInfo fileinfo)
+        {
+            FileStream stream = null;
+
+            try
+            {
+                stream = fileinfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+            finally
+            {
+                if (stream != null)
+                    stream.Close();
+            }
+            return false;
+        }
+    }
+
+}
