@@ -27,7 +27,7 @@ namespace DaldeRel
 
         public static BsonValue getLatestId(string processName)
         {
-            LiteCollection<Segment> collection = GetDbCollection(processName);
+            ILiteCollection<Segment> collection = GetDbCollection(processName);
             try
             {
                 return collection.Max();
@@ -48,7 +48,7 @@ namespace DaldeRel
             }
         }
 
-        public static LiteCollection<Segment> GetDbCollection(string processName)
+        public static ILiteCollection<Segment> GetDbCollection(string processName)
         {
             if (Ldb.CollectionExists(processName))
                 return Ldb.GetCollection<Segment>(processName);
@@ -145,7 +145,7 @@ namespace DaldeRel
         private static List<ErrorMessage> SearchForErrors(string processName, DateTime tim)
         {
             List<ErrorMessage> ret = new List<ErrorMessage>();
-            LiteCollection<Segment> sDbCollection = GetDbCollection(processName);
+            ILiteCollection<Segment> sDbCollection = GetDbCollection(processName);
             var tmpList = new List<Segment>();
             if (!Settings.CurrentConfiguration.EnableFullCache)
                 tmpList = sDbCollection.FindAll().Take(Settings.CurrentConfiguration.MaxErrorsToSend).ToList();
@@ -194,7 +194,7 @@ namespace DaldeRel
             {
                 if (!Settings.CurrentConfiguration.EnableFullCache)
                 {
-                    LiteCollection<Segment> proColl = GetDbCollection(proc);
+                    ILiteCollection<Segment> proColl = GetDbCollection(proc);
                     foreach (Segment s in proColl.Find(Query.And(Query.GTE("FirstEntry", searchFilter.Start.Ticks), Query.LTE("LastEntry", searchFilter.End.Ticks)), 0, int.MaxValue))
                     {
                         if (s.ContainsKeyword(searchFilter.SearchTerm))
@@ -234,7 +234,7 @@ namespace DaldeRel
                     IdsToDelete.Add(s.Id);
                 countToDelete += IdsToDelete.Count;
                 Log(IdsToDelete.Count + " segments matched in " + p, Level.DBG);
-                LiteCollection<Segment> sDbCollection = GetDbCollection(p);
+                ILiteCollection<Segment> sDbCollection = GetDbCollection(p);
 
                 foreach (ObjectId del in IdsToDelete)
                 {
@@ -248,7 +248,7 @@ namespace DaldeRel
             {
                 Log("Starting Database Shrink", Level.DBG);
                 var timeb = DateTime.Now;
-                result = ldb.Shrink();
+                result = ldb.Rebuild();
                 Log("Finished Database Shrink after " + new TimeSpan(DateTime.Now.Ticks - timeb.Ticks).TotalMilliseconds + "ms", Level.DBG);
             }
             else

@@ -14,6 +14,19 @@ namespace DaldeRel.Extentions
         }
 
     }
+    public static class StringExtention
+    {
+        public static bool IsEmpty(this string str)
+        {
+            return string.IsNullOrEmpty(str);
+        }
+
+        // CmdLineArgs answers "false" for a switch that was not given
+        public static bool IsSet(this string arg)
+        {
+            return arg != "false";
+        }
+    }
     public static class FileInfoExtention
     {
         public static bool IsFileLocked(this FileInfo fileinfo)

@@ -8,7 +8,7 @@ namespace DaldeRel.Extentions
     /// </summary>
     public static class LiteDBExtention
     {
-        public static bool DeleteFromCache(this LiteCollection<Segment> collection, BsonValue id)
+        public static bool DeleteFromCache(this ILiteCollection<Segment> collection, BsonValue id)
         {
             // The database delete runs first; the cache entry is removed even when nothing was
             // deleted.
@@ -21,7 +21,7 @@ namespace DaldeRel.Extentions
         }
 
 
-        public static bool UpsertCache(this LiteCollection<Segment> collection, BsonValue id, Segment document)
+        public static bool UpsertCache(this ILiteCollection<Segment> collection, BsonValue id, Segment document)
         {
             bool e = collection.Upsert(id, document);
 
@@ -32,7 +32,7 @@ namespace DaldeRel.Extentions
         }
 
 
-        public static BsonValue InsertCache(this LiteCollection<Segment> collection, Segment document)
+        public static BsonValue InsertCache(this ILiteCollection<Segment> collection, Segment document)
         {
             // Insert fills in the generated id before the document is cached.
             BsonValue e = collection.Insert(document);
