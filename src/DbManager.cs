@@ -56,7 +56,7 @@ namespace DaldeRel
             {
                 var table = Ldb.GetCollection<ValberaProcess>("P_NAME_LIST");
                 ValberaProcess tmppName = table.FindOne(Query.EQ("pName", processName));
-                var id = tmppName.Id + "";
+                var id = "_" + tmppName.Id;
                 return Ldb.GetCollection<Segment>(id);
             }
         }
@@ -92,12 +92,15 @@ namespace DaldeRel
 
             logFile.Delete();
 
+            var pNameList = Ldb.GetCollection<ValberaProcess>("P_NAME_LIST");
+            if (pNameList.FindOne(Query.EQ("pName", processName)) == null)
+                pNameList.Insert(new ValberaProcess(processName));
             var trigger = getLatestId(processName);
             var sLiteCollection = GetDbCollection(processName);
             Log("Starting insertfile:", Level.DBG);
             var sCurrSeg = sLiteCollection.FindById(trigger);
             if (sCurrSeg != null)
-                Log("loaded from db segment with id: " + trigger, Level.MSG);
+                Log("loaded from db segment with id: " + trigger.RawValue, Level.MSG);
 
             foreach (XmlLogEntry entry in filecontents.Entries)
             {
@@ -111,7 +114,7 @@ namespace DaldeRel
                     trigger = sLiteCollection.InsertCache(sCurrSeg);
                 }
 
-                Log("add message to segment with id: " + trigger, Level.MSG);
+                Log("add message to segment with id: " + trigger.RawValue, Level.MSG);
                 if (sCurrSeg != null)
                     sCurrSeg.Messages.Add(new Message
                     {
@@ -121,7 +124,7 @@ namespace DaldeRel
                     });
                 else
                 {
-                    File.AppendAllText("ThrownoutLines.txt", entry + Environment.NewLine);
+                    File.AppendAllText("ThrownoutLines.txt", entry.EntryContent + Environment.NewLine);
                 }
             }
             if (sCurrSeg != null)
@@ -249,6 +252,8 @@ namespace DaldeRel
                 Log("Starting Database Shrink", Level.DBG);
                 var timeb = DateTime.Now;
                 result = ldb.Rebuild();
+                // Rebuild keeps the old file as <name>-backup<ext>: remove it, so the cleanup frees the space
+                File.Delete(Path.GetFileNameWithoutExtension(Settings.CurrentConfiguration.DBFile) + "-backup" + Path.GetExtension(Settings.CurrentConfiguration.DBFile));
                 Log("Finished Database Shrink after " + new TimeSpan(DateTime.Now.Ticks - timeb.Ticks).TotalMilliseconds + "ms", Level.DBG);
             }
             else

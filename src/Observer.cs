@@ -34,7 +34,7 @@ namespace DaldeRel
                 foreach(var x in SortedList)
                 {
                     InternLog.Log("Datei: " + x.Name + " " + x.CreationTime, InternLog.Level.DBG);
-                    DBManager.InsertFile(path + "\\" + x.Name);
+                    DBManager.InsertFile(x.FullName);
                 }
 
             }
