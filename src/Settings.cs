@@ -6,7 +6,7 @@ namespace DaldeRel
 {
     public class Settings
     {
-        const string cfgFileName = "conf\\dpcls.cfg";
+        static readonly string cfgFileName = Path.Combine("conf", "dpcls.cfg");
         static Settings currentConfiguration;
 
         string passwordHash;
@@ -31,7 +31,7 @@ namespace DaldeRel
 
         public static void Save()
         {
-            var settingsFolder = cfgFileName.Split('\\')[0];
+            var settingsFolder = Path.GetDirectoryName(cfgFileName);
             if (!Directory.Exists(settingsFolder))
                 Directory.CreateDirectory(settingsFolder);
             File.WriteAllText(cfgFileName, XSerializer.Serialize(typeof(Settings), CurrentConfiguration));
