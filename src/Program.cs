@@ -152,6 +152,7 @@ namespace DaldeRel
             phpServer.Start();
             NgxServer.Start();
             var thread = new Thread(DeletionTimer);
+            thread.IsBackground = true;
             thread.Start();
             Console.ReadLine();
             if (Environment.UserInteractive)
