@@ -61,13 +61,14 @@ namespace DaldeRel.Tests
                 RedirectStandardError = true
             };
             si.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            var from = Log.Length;
             Svc = Process.Start(si);
             Svc.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             Svc.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             Svc.BeginOutputReadLine();
             Svc.BeginErrorReadLine();
             Svc.StandardInput.Close();
-            Until(() => Log.Contains(waitFor), "start: " + waitFor);
+            Until(() => Log.Substring(from).Contains(waitFor), "start: " + waitFor);
             return this;
         }
 
