@@ -13,7 +13,7 @@ namespace DaldeRel.Tests
         static readonly DateTime Day = DateTime.Today;
         static DateTime At(int h, int m, int s) => Day.AddHours(h).AddMinutes(m).AddSeconds(s);
 
-        static void WriteImportA(LogServer server) => server.WriteLogFile("20261213_ImportA.xml",
+        internal static void WriteImportA(LogServer server) => server.WriteLogFile("20261213_ImportA.xml",
             (At(10, 0, 0), "MSG", "EINGANGSDATEI GEFUNDEN [invoice1.pdf]"),
             (At(10, 0, 1), "MSG", "processing invoice1"),
             (At(10, 0, 2), "ERR", "could not read barcode"),
@@ -21,7 +21,7 @@ namespace DaldeRel.Tests
             (At(10, 1, 1), "MSG", "done invoice2"));
 
         /// <summary>ShowLogSegment's answer as "file:messages" in the order sent.</summary>
-        public static string Segments(LogServer server, string process, string term = "", DateTime? start = null, DateTime? end = null)
+        internal static string Segments(LogServer server, string process, string term = "", DateTime? start = null, DateTime? end = null)
         {
             var filter = new Filter { SearchTerm = term, Start = start ?? Day, End = end ?? Day.AddDays(1), Process = new List<string> { process } };
             return string.Join(" ", JArray.Parse(server.Post("ShowLogSegment", JsonConvert.SerializeObject(filter)))

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using Xunit;
 
@@ -13,6 +14,8 @@ namespace DaldeRel.Tests
                 var status = (HttpWebResponse)WebRequest.Create("http://localhost:10079/Status").GetResponse();
                 Assert.Equal(HttpStatusCode.OK, status.StatusCode);
                 Assert.Equal("[]", server.Post("ProcessList"));
+                var size = new FileInfo(Path.Combine(server.Dir, "dpclogs.db")).Length;
+                Assert.Equal("\"" + size + "\"", server.Post("GetInfos"));
             }
         }
     }
