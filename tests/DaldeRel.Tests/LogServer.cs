@@ -34,10 +34,14 @@ namespace DaldeRel.Tests
             foreach (var f in new[] { "DaldeRel.exe", "LiteDB.dll", "Newtonsoft.Json.dll" })
                 File.Copy(Path.Combine(bin, f), Path.Combine(Dir, f));
             settings = settings ?? new Settings();
+            // no cleanup from the timer at start unless a test asks for it
             if (settings.DbPeriod == DateTime.Now.Hour)
                 settings.DbPeriod = (DateTime.Now.Hour + 12) % 24;
-            File.WriteAllText(Path.Combine(Dir, "conf", "dpcls.cfg"), XSerializer.Serialize(typeof(Settings), settings));
+            Configure(settings);
         }
+
+        /// <summary>Writes conf/dpcls.cfg, as a user edits it while the program is stopped.</summary>
+        public void Configure(Settings settings) => File.WriteAllText(Path.Combine(Dir, "conf", "dpcls.cfg"), XSerializer.Serialize(typeof(Settings), settings));
 
         public static string Stubs
         {

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace DaldeRel.Tests
+{
+    public class CleanupTests
+    {
+        static readonly DateTime Day = DateTime.Today;
+        static readonly DateTime Long = Day.AddDays(-1000);
+
+        static void WriteOldAndNew(LogServer server, DateTime old)
+        {
+            server.WriteLogFile("1_ImportB.xml",
+                (old.AddHours(10), "MSG", "EINGANGSDATEI GEFUNDEN [old.pdf]"),
+                (old.AddHours(11), "ERR", "old error"));
+            server.WriteLogFile("2_ImportA.xml",
+                (Day.AddHours(10), "MSG", "EINGANGSDATEI GEFUNDEN [new.pdf]"),
+                (Day.AddHours(11), "ERR", "new error"));
+        }
+
+        static void CleanupThroughTheApi(LogServer server)
+        {
+            Assert.Equal("1", server.Post("ExecuteDatabaseCleanup"));
+            server.Until(() => ImportTests.Segments(server, "ImportB", start: Long) == "" && double.Parse(server.Post("GetDatabaseCompressionState")) == 0, "cleanup");
+        }
+
+        static void AssertNewKeptAndNoBackup(LogServer server)
+        {
+            Assert.Equal("new.pdf:2", ImportTests.Segments(server, "ImportA", start: Long));
+            Assert.Equal(new[] { Path.Combine(server.Dir, "dpclogs.db") }, Directory.GetFiles(server.Dir, "dpclogs*.db"));
+        }
+
+        [Fact]
+        public void CleanupByAgeDeletesFromDatabaseAndCacheAndLeavesNoBackup()
+        {
+            using (var server = new LogServer(new Settings { EnableFullCache = true }))
+            {
+                WriteOldAndNew(server, Day.AddDays(-200));
+                server.Start();
+                Assert.Equal("old.pdf:2", ImportTests.Segments(server, "ImportB", start: Long));
+                CleanupThroughTheApi(server);
+                AssertNewKeptAndNoBackup(server);
+            }
+        }
+
+        [Fact]
+        public void CleanupBySizeDeletesInStepsUntilTheFileFits()
+        {
+            using (var server = new LogServer(new Settings { DbSize = 0, DbDate = 180, DeletePercent = 10 }))
+            {
+                WriteOldAndNew(server, Day.AddDays(-30));
+                server.Start();
+                Assert.Equal("old.pdf:2", ImportTests.Segments(server, "ImportB", start: Long));
+                CleanupThroughTheApi(server);
+                AssertNewKeptAndNoBackup(server);
+            }
+        }
+
+        [Fact]
+        public void DeletionTimerCleansUpInTheHourOfDbPeriod()
+        {
+            var settings = new Settings();
+            using (var server = new LogServer(settings))
+            {
+                settings.DbPeriod = DateTime.Now.Hour;
+                server.Configure(settings);
+                WriteOldAndNew(server, Day.AddDays(-200));
+                server.Start();
+                server.Until(() => server.Log.Contains("Finished removing"), "the timer's cleanup");
+                Assert.Equal("", ImportTests.Segments(server, "ImportB", start: Long));
+                AssertNewKeptAndNoBackup(server);
+            }
+        }
+    }
+}
