@@ -19,40 +19,25 @@ namespace DaldeRel.Tests
                 (Day.AddHours(11), "ERR", "new error"));
         }
 
-        static void CleanupThroughTheApi(LogServer server)
-        {
-            Assert.Equal("1", server.Post("ExecuteDatabaseCleanup"));
-            server.Until(() => ImportTests.Segments(server, "ImportB", start: Long) == "" && double.Parse(server.Post("GetDatabaseCompressionState")) == 0, "cleanup");
-        }
-
         static void AssertNewKeptAndNoBackup(LogServer server)
         {
             Assert.Equal("new.pdf:2", ImportTests.Segments(server, "ImportA", start: Long));
             Assert.Equal(new[] { Path.Combine(server.Dir, "dpclogs.db") }, Directory.GetFiles(server.Dir, "dpclogs*.db"));
         }
 
-        [Fact]
-        public void CleanupByAgeDeletesFromDatabaseAndCacheAndLeavesNoBackup()
+        /// <summary>By age (older than DbDate 180 days, cache on) and by size (DbSize 0: steps of 18 days).</summary>
+        [Theory]
+        [InlineData(2000, 200, true)]
+        [InlineData(0, 30, false)]
+        public void CleanupThroughTheApiDeletesOldSegmentsAndLeavesNoBackup(int dbSize, int oldDays, bool fullCache)
         {
-            using (var server = new LogServer(new Settings { EnableFullCache = true }))
+            using (var server = new LogServer(new Settings { DbSize = dbSize, DbDate = 180, DeletePercent = 10, EnableFullCache = fullCache }))
             {
-                WriteOldAndNew(server, Day.AddDays(-200));
+                WriteOldAndNew(server, Day.AddDays(-oldDays));
                 server.Start();
                 Assert.Equal("old.pdf:2", ImportTests.Segments(server, "ImportB", start: Long));
-                CleanupThroughTheApi(server);
-                AssertNewKeptAndNoBackup(server);
-            }
-        }
-
-        [Fact]
-        public void CleanupBySizeDeletesInStepsUntilTheFileFits()
-        {
-            using (var server = new LogServer(new Settings { DbSize = 0, DbDate = 180, DeletePercent = 10 }))
-            {
-                WriteOldAndNew(server, Day.AddDays(-30));
-                server.Start();
-                Assert.Equal("old.pdf:2", ImportTests.Segments(server, "ImportB", start: Long));
-                CleanupThroughTheApi(server);
+                Assert.Equal("1", server.Post("ExecuteDatabaseCleanup"));
+                server.Until(() => ImportTests.Segments(server, "ImportB", start: Long) == "" && double.Parse(server.Post("GetDatabaseCompressionState")) == 0, "cleanup");
                 AssertNewKeptAndNoBackup(server);
             }
         }
