@@ -84,11 +84,11 @@ namespace DaldeRel.Tests
                 server.Until(() => Segments(server, "ImportB") == "b1.pdf:2", "new process");
                 Assert.Contains("line before any trigger", File.ReadAllText(thrownOut));
 
-                File.WriteAllText(Path.Combine(server.Dir, "logs", "noprocess.xml"), "<LogEntries />");
-                File.WriteAllText(Path.Combine(server.Dir, "logs", "x_ImportC.xml"), "not xml");
-                server.Until(() => Directory.GetFiles(Path.Combine(server.Dir, "logs")).Length == 0, "thrown-out files deleted");
-                server.Until(() => File.ReadAllText(thrownOut).Contains("x_ImportC.xml"), "thrown-out file named");
-                Assert.Contains("noprocess.xml", File.ReadAllText(thrownOut));
+                foreach (var (name, content) in new[] { ("noprocess.xml", "<LogEntries />"), ("x_ImportC.xml", "not xml") })
+                {
+                    File.WriteAllText(Path.Combine(server.Dir, "logs", name), content);
+                    server.Until(() => !File.Exists(Path.Combine(server.Dir, "logs", name)) && File.ReadAllText(thrownOut).Contains(name), "thrown out: " + name);
+                }
                 Assert.Equal("[\"ImportA\",\"ImportB\"]", server.Post("ProcessList"));
             }
         }

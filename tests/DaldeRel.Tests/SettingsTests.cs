@@ -36,8 +36,9 @@ namespace DaldeRel.Tests
             var settings = new Settings();
             using (var server = new LogServer(settings).Start())
             {
-                Assert.True(Math.Abs((Login(server, DefaultHash) - settings.LastLogin).TotalSeconds) < 1);
-                Assert.True(Login(server, DefaultHash) > settings.LastLogin.AddSeconds(1));
+                var firstLogin = DateTime.Now;
+                Assert.Equal(settings.LastLogin, Login(server, DefaultHash), TimeSpan.FromMilliseconds(10));
+                Assert.InRange(Login(server, DefaultHash), firstLogin, DateTime.Now);
 
                 Assert.Equal("0", server.Post("ChangePw", "[" + DefaultHash + ",\"new\"]"));
                 server.Restart();
