@@ -54,7 +54,8 @@ namespace DaldeRel.Tests
             }
         }
 
-        public LogServer Start(string waitFor = "Observer started watching")
+        /// <summary>Waits by default until the start-up import is done and the folder watcher is on.</summary>
+        public LogServer Start(string waitFor = "Get running nginx server...")
         {
             var si = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Dir + "/svc.lock -d:" + Dir + " DaldeRel.exe")
             {
