@@ -20,8 +20,8 @@ namespace DaldeRel.Tests
     public sealed class LogServer : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "dpcls-" + Guid.NewGuid().ToString("N"));
-        public readonly StringBuilder Output = new StringBuilder();
-        public Process Svc;
+        readonly StringBuilder Output = new StringBuilder();
+        Process Svc;
 
         [DllImport("libc")]
         static extern int kill(int pid, int sig);
