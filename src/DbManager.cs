@@ -43,7 +43,7 @@ namespace DaldeRel
             get
             {
                 if (ldb == null)
-                    ldb = new LiteDatabase("filename=" + Path.GetFileName(Settings.CurrentConfiguration.DBFile) + "; journal = false");
+                    ldb = new LiteDatabase("filename=" + Settings.CurrentConfiguration.DBFile + "; journal = false");
                 return ldb;
             }
         }
@@ -253,7 +253,7 @@ namespace DaldeRel
                 var timeb = DateTime.Now;
                 result = ldb.Rebuild();
                 // Rebuild keeps the old file as <name>-backup<ext>: remove it, so the cleanup frees the space
-                File.Delete(Path.GetFileNameWithoutExtension(Settings.CurrentConfiguration.DBFile) + "-backup" + Path.GetExtension(Settings.CurrentConfiguration.DBFile));
+                File.Delete(Path.Combine(Path.GetDirectoryName(Settings.CurrentConfiguration.DBFile), Path.GetFileNameWithoutExtension(Settings.CurrentConfiguration.DBFile) + "-backup" + Path.GetExtension(Settings.CurrentConfiguration.DBFile)));
                 Log("Finished Database Shrink after " + new TimeSpan(DateTime.Now.Ticks - timeb.Ticks).TotalMilliseconds + "ms", Level.DBG);
             }
             else

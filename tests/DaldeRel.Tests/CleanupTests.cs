@@ -19,26 +19,27 @@ namespace DaldeRel.Tests
                 (Day.AddHours(11), "ERR", "new error"));
         }
 
-        static void AssertNewKeptAndNoBackup(LogServer server)
+        static void AssertNewKeptAndNoBackup(LogServer server, string dbFile = "dpclogs.db")
         {
             Assert.Equal("new.pdf:2", ImportTests.Segments(server, "ImportA", start: Long));
-            Assert.Equal(new[] { Path.Combine(server.Dir, "dpclogs.db") }, Directory.GetFiles(server.Dir, "dpclogs*.db"));
+            Assert.Equal(new[] { Path.Combine(server.Dir, dbFile) }, Directory.GetFiles(Path.Combine(server.Dir, Path.GetDirectoryName(dbFile)), "dpclogs*.db"));
         }
 
-        /// <summary>By age (older than DbDate 180 days, cache on) and by size (DbSize 0: steps of 18 days).</summary>
+        /// <summary>By age (older than DbDate 180 days, cache on) and by size (DbSize 0: steps of 18 days, DBFile in a folder).</summary>
         [Theory]
-        [InlineData(2000, 200, true)]
-        [InlineData(0, 30, false)]
-        public void CleanupThroughTheApiDeletesOldSegmentsAndLeavesNoBackup(int dbSize, int oldDays, bool fullCache)
+        [InlineData(2000, 200, true, "dpclogs.db")]
+        [InlineData(0, 30, false, "db/dpclogs.db")]
+        public void CleanupThroughTheApiDeletesOldSegmentsAndLeavesNoBackup(int dbSize, int oldDays, bool fullCache, string dbFile)
         {
-            using (var server = new LogServer(new Settings { DbSize = dbSize, DbDate = 180, DeletePercent = 10, EnableFullCache = fullCache }))
+            using (var server = new LogServer(new Settings { DbSize = dbSize, DbDate = 180, DeletePercent = 10, EnableFullCache = fullCache, DBFile = dbFile }))
             {
+                Directory.CreateDirectory(Path.Combine(server.Dir, "db"));
                 WriteOldAndNew(server, Day.AddDays(-oldDays));
                 server.Start();
                 Assert.Equal("old.pdf:2", ImportTests.Segments(server, "ImportB", start: Long));
                 Assert.Equal("1", server.Post("ExecuteDatabaseCleanup"));
                 server.Until(() => ImportTests.Segments(server, "ImportB", start: Long) == "" && double.Parse(server.Post("GetDatabaseCompressionState")) == 0, "cleanup");
-                AssertNewKeptAndNoBackup(server);
+                AssertNewKeptAndNoBackup(server, dbFile);
             }
         }
 
