@@ -43,7 +43,7 @@ namespace DaldeRel
             get
             {
                 if (ldb == null)
-                    ldb = new LiteDatabase("filename=" + Settings.CurrentConfiguration.DBFile + "; journal = false");
+                    ldb = new LiteDatabase("filename=" + Settings.CurrentConfiguration.DBFile + "; journal = false; connection = shared");
                 return ldb;
             }
         }
