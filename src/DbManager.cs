@@ -90,8 +90,6 @@ namespace DaldeRel
                 return;
             }
 
-            logFile.Delete();
-
             var pNameList = Ldb.GetCollection<ValberaProcess>("P_NAME_LIST");
             if (pNameList.FindOne(Query.EQ("pName", processName)) == null)
                 pNameList.Insert(new ValberaProcess(processName));
@@ -115,10 +113,10 @@ namespace DaldeRel
                 }
 
                 Log("add message to segment with id: " + trigger.RawValue, Level.MSG);
-                if (sCurrSeg != null)
+                if (sCurrSeg != null && DateTime.TryParseExact(entry.EntryTime, Settings.CurrentConfiguration.TimeFormat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime date))
                     sCurrSeg.Messages.Add(new Message
                     {
-                        Date = DateTime.ParseExact(entry.EntryTime, Settings.CurrentConfiguration.TimeFormat, System.Globalization.CultureInfo.InvariantCulture),
+                        Date = date,
                         Sort = entry.EntryType,
                         Text = entry.EntryContent
                     });
@@ -129,6 +127,7 @@ namespace DaldeRel
             }
             if (sCurrSeg != null)
                 sLiteCollection.UpsertCache(trigger, sCurrSeg);
+            logFile.Delete();
         }
 
         private static string getFileName(string msg)

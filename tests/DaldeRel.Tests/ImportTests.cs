@@ -84,6 +84,11 @@ namespace DaldeRel.Tests
                 server.Until(() => Segments(server, "ImportB") == "b1.pdf:2", "new process");
                 Assert.Contains("line before any trigger", File.ReadAllText(thrownOut));
 
+                File.WriteAllText(Path.Combine(server.Dir, "logs", "20261213c_ImportB.xml"), "<LogEntries><LogEntry Timestamp=\"13.12.2026\" Type=\"MSG\">wrong time</LogEntry><LogEntry Timestamp=\""
+                    + At(11, 3, 0).ToString("yyyyMMddHHmmssfff") + "\" Type=\"MSG\">line after it</LogEntry></LogEntries>");
+                server.Until(() => Segments(server, "ImportB") == "b1.pdf:3", "the line after a wrong time stamp");
+                Assert.Contains("wrong time", File.ReadAllText(thrownOut));
+
                 foreach (var (name, content) in new[] { ("noprocess.xml", "<LogEntries />"), ("x_ImportC.xml", "not xml") })
                 {
                     File.WriteAllText(Path.Combine(server.Dir, "logs", name), content);
