@@ -150,7 +150,7 @@ namespace DaldeRel
             ILiteCollection<Segment> sDbCollection = GetDbCollection(processName);
             var tmpList = new List<Segment>();
             if (!Settings.CurrentConfiguration.EnableFullCache)
-                tmpList = sDbCollection.FindAll().Take(Settings.CurrentConfiguration.MaxErrorsToSend).ToList();
+                tmpList = sDbCollection.Find(Query.GT("LastEntry", tim.Ticks)).ToList();
             else
                 tmpList = DBCache.GetErrors(tim, processName);
 

@@ -28,6 +28,8 @@ namespace DaldeRel.Tests
                 .Select(s => s["FileName"] + ":" + ((JArray)s["Messages"]).Count));
         }
 
+        static List<ErrorMessage> Errors(LogServer server, DateTime since) => JsonConvert.DeserializeObject<List<ErrorMessage>>(server.Post("ErrorsOccurred", JsonConvert.SerializeObject(since)));
+
         static void AssertImportA(LogServer server)
         {
             Assert.Equal("[\"ImportA\"]", server.Post("ProcessList"));
@@ -35,8 +37,7 @@ namespace DaldeRel.Tests
             Assert.Equal("invoice1.pdf:3", Segments(server, "ImportA", "BARCODE"));
             Assert.Equal("", Segments(server, "ImportA", end: At(9, 59, 0)));
 
-            var errors = JsonConvert.DeserializeObject<List<ErrorMessage>>(server.Post("ErrorsOccurred", JsonConvert.SerializeObject(Day)));
-            var error = Assert.Single(errors);
+            var error = Assert.Single(Errors(server, Day));
             Assert.Equal("could not read barcode", error.Text);
             Assert.Equal("invoice1.pdf", error.FileName);
             Assert.Equal("ImportA", error.ProcessName);
@@ -67,15 +68,18 @@ namespace DaldeRel.Tests
         [InlineData(true)]
         public void FilesWrittenWhileRunningAreImported(bool fullCache)
         {
-            using (var server = new LogServer(new Settings { EnableFullCache = fullCache }).Start())
+            using (var server = new LogServer(new Settings { EnableFullCache = fullCache, MaxErrorsToSend = 2 }).Start())
             {
                 var thrownOut = Path.Combine(server.Dir, "ThrownoutLines.txt");
                 WriteImportA(server);
                 server.Until(() => Segments(server, "ImportA") == "invoice1.pdf:3 invoice2.pdf:2", "first file");
                 AssertImportA(server);
 
-                server.WriteLogFile("20261213b_ImportA.xml", (At(10, 2, 0), "MSG", "more for invoice2"));
-                server.Until(() => Segments(server, "ImportA") == "invoice1.pdf:3 invoice2.pdf:3", "continuation");
+                server.WriteLogFile("20261213b_ImportA.xml", (At(10, 2, 0), "MSG", "more for invoice2"),
+                    (At(10, 3, 0), "MSG", "EINGANGSDATEI GEFUNDEN [invoice3.pdf]"), (At(10, 3, 1), "ERR", "invoice3 error"));
+                server.Until(() => Segments(server, "ImportA") == "invoice1.pdf:3 invoice2.pdf:3 invoice3.pdf:2", "continuation");
+                // more segments than MaxErrorsToSend: the newest error is found
+                Assert.Equal("invoice3 error", Assert.Single(Errors(server, At(10, 0, 3))).Text);
 
                 server.WriteLogFile("20261213_ImportB.xml",
                     (At(11, 0, 0), "MSG", "line before any trigger"),
