@@ -14,7 +14,7 @@ namespace DaldeRel
 {
     class ValberaLs : IValberaLs
     {
-        static bool callLock = false;
+        static int callLock = 0;
         static DateTime callStart;
 
         public static double CleanupRunning { get; set; } = 0;
@@ -22,7 +22,7 @@ namespace DaldeRel
         public static bool startApiCall(string functionName)
         {
             int counter = 20000;
-            while (callLock)
+            while (Interlocked.CompareExchange(ref callLock, 1, 0) != 0)
             {
                 if (counter <= 0)
                 {
@@ -34,7 +34,6 @@ namespace DaldeRel
                 counter--;
             }
 
-            callLock = true;
             callStart = DateTime.Now;
             Log("START: " + functionName, Level.DBG);
             return true;
@@ -45,7 +44,7 @@ namespace DaldeRel
             if (functionName == "Login")
                 Thread.Sleep(1000);
             Log("END: " + functionName + " after " + new TimeSpan(DateTime.Now.Ticks - callStart.Ticks).TotalMilliseconds + "ms", Level.DBG);
-            callLock = false;
+            Interlocked.Exchange(ref callLock, 0);
         }
 
         public Stream ChangePw(Stream Post)
@@ -197,9 +196,15 @@ namespace DaldeRel
         {
             if (!startApiCall("ProcessList")) return null;
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/json; charset=UTF-8";
-            byte[] returnValue = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(DBManager.ProcessList()));
-            endCall("ProcessList");
-            return new MemoryStream(returnValue);
+            try
+            {
+                byte[] returnValue = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(DBManager.ProcessList()));
+                return new MemoryStream(returnValue);
+            }
+            finally
+            {
+                endCall("ProcessList");
+            }
         }
 
         private static T postProcessing<T>(Stream json)
