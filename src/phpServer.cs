@@ -7,8 +7,8 @@ namespace DaldeRel
         private static Process phpExe;
         public static void RestartIfDown()
         {
-            InternLog.Log("PHP-cgi server running: " + phpExe.HasExited, InternLog.Level.PHP);
-            if (phpExe.HasExited)
+            InternLog.Log("PHP-cgi server running: " + phpExe?.HasExited, InternLog.Level.PHP);
+            if (phpExe == null || phpExe.HasExited)
                 Start();
         }
 
@@ -44,6 +44,8 @@ namespace DaldeRel
             p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             p.StartInfo.Arguments = string.Format("-b {0}:{1}", "127.0.0.1" ,Settings.CurrentConfiguration.CgiPort);
             p.Start();
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
             return p;
         }
 
