@@ -8,8 +8,8 @@ namespace DaldeRel
         private static Process ngxExe;
         public static void RestartIfDown()
         {
-            InternLog.Log("Nginx server running: " + ngxExe.HasExited, InternLog.Level.PHP);
-            if (ngxExe.HasExited)
+            InternLog.Log("Nginx server running: " + ngxExe?.HasExited, InternLog.Level.PHP);
+            if (ngxExe == null || ngxExe.HasExited)
                 Start();
         }
 
@@ -37,8 +37,8 @@ namespace DaldeRel
             var p = new Process();
             var si = new ProcessStartInfo();
             si.WindowStyle = ProcessWindowStyle.Hidden;
-            si.FileName = "cmd.exe";
-            si.Arguments = "/C nginx";
+            si.FileName = Path.GetFullPath(Settings.CurrentConfiguration.NginxPath);
+            si.WorkingDirectory = Path.GetDirectoryName(si.FileName);
             p.StartInfo = si;
             p.Start();
             return p;
@@ -49,8 +49,9 @@ namespace DaldeRel
             var p = new Process();
             var si = new ProcessStartInfo();
             si.WindowStyle = ProcessWindowStyle.Hidden;
-            si.FileName = "cmd.exe";
-            si.Arguments = "/C nginx -s reload";
+            si.FileName = Path.GetFullPath(Settings.CurrentConfiguration.NginxPath);
+            si.WorkingDirectory = Path.GetDirectoryName(si.FileName);
+            si.Arguments = "-s reload";
             p.StartInfo = si;
             p.Start();
         }

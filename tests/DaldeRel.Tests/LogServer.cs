@@ -43,17 +43,6 @@ namespace DaldeRel.Tests
         /// <summary>Writes conf/dpcls.cfg, as a user edits it while the program is stopped.</summary>
         public void Configure(Settings settings) => File.WriteAllText(Path.Combine(Dir, "conf", "dpcls.cfg"), XSerializer.Serialize(typeof(Settings), settings));
 
-        public static string Stubs
-        {
-            get
-            {
-                var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!Directory.Exists(Path.Combine(d.FullName, "stubs")))
-                    d = d.Parent;
-                return Path.Combine(d.FullName, "stubs");
-            }
-        }
-
         /// <summary>Waits by default until the start-up import is done and the folder watcher is on.</summary>
         public LogServer Start(string waitFor = "Get running nginx server...")
         {
@@ -65,7 +54,6 @@ namespace DaldeRel.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            si.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             var from = Log.Length;
             Svc = Process.Start(si);
             Svc.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
