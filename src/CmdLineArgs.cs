@@ -30,7 +30,7 @@ namespace DaldeRel
         {
             Dictionary<string, string> parsedArgs = new Dictionary<string, string>();
 
-            Regex reg = new Regex(@"(?<switch>-{1,2}\S*)(?:[=:]?|\s+)(?<value>[^-\s].*?)?(?=\s+[-\/]|$)");
+            Regex reg = new Regex(@"(?<switch>-{1,2}[^\s=:]*)(?:[=:]?|\s+)(?<value>[^-\s].*?)?(?=\s+[-\/]|$)");
 
             var matchKeyValueList = (from Match match in reg.Matches(commands)
                                      select new KeyValuePair<string, string>(match.Groups["switch"].Value, match.Groups["value"].Value)).ToList();

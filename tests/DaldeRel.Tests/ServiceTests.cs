@@ -72,6 +72,8 @@ namespace DaldeRel.Tests
             Assert.Equal("false", install["uninstall"]);
             Assert.False(install["uninstall"].IsSet());
             Assert.True(new CmdLineArgs("--uninstall")["uninstall"].IsSet());
+            Assert.Equal(@"C:\dpc\logs", new CmdLineArgs(@"--install --logserver=C:\dpc\logs")["logserver"]);
+            Assert.Equal(@"C:\dpc\logs", new CmdLineArgs(@"--logserver:C:\dpc\logs --install")["logserver"]);
         }
     }
 }
