@@ -170,15 +170,20 @@ namespace DaldeRel
                 {
                     ExecuteCleanup();
                 }
-                Thread.Sleep(3_600_000);
+                Thread.Sleep(TimeSpan.FromTicks(TimeSpan.TicksPerHour - DateTime.Now.TimeOfDay.Ticks % TimeSpan.TicksPerHour));
             }
         }
 
+        static readonly object cleanupLock = new object();
+
         public static void ExecuteCleanup()
         {
-            if (ValberaLs.CleanupRunning != 0)
-                return;
-            ValberaLs.CleanupRunning = 1;
+            lock (cleanupLock)
+            {
+                if (ValberaLs.CleanupRunning != 0)
+                    return;
+                ValberaLs.CleanupRunning = 1;
+            }
             try
             {
                 InternLog.Log("Started removing old entrys:", InternLog.Level.DBG);
