@@ -39,7 +39,7 @@ namespace DaldeRel
 
             }
         }
-        public bool IsDirEmpty( string path)
+        public bool ContainsXmlFiles( string path)
         {
             DirectoryInfo dir = new DirectoryInfo(path);
             FileInfo[] xmlFiles = dir.GetFiles("*.xml");

@@ -139,7 +139,7 @@ namespace DaldeRel
             host.Open();
             InternLog.Log("API now runnig @: " + server[0], InternLog.Level.DBG);
             Observer o = new Observer();
-            while(o.IsDirEmpty(Path.GetFullPath(Settings.CurrentConfiguration.LogFilePath)))
+            while(o.ContainsXmlFiles(Path.GetFullPath(Settings.CurrentConfiguration.LogFilePath)))
             {
                 InternLog.Log("Found .xml objects, starting Insert:", InternLog.Level.DBG);
                 o.OnStart(Path.GetFullPath(Settings.CurrentConfiguration.LogFilePath));
