@@ -185,8 +185,7 @@ namespace DaldeRel
             foreach (string s in ProcessList())
                 ls.AddRange(SearchForErrors(s, tim));
 
-            List<ErrorMessage> thislist = ls.Where(o => o.Date > tim).OrderBy(o => o.Date).Take(Settings.CurrentConfiguration.MaxErrorsToSend).ToList();
-            return thislist;
+            return ls.Where(o => o.Date > tim).OrderBy(o => o.Date).Take(Settings.CurrentConfiguration.MaxErrorsToSend).ToList();
         }
 
         public static List<Segment> SearchForSegments(Filter searchFilter, bool ignoreLimit = false)
@@ -229,8 +228,7 @@ namespace DaldeRel
 
             foreach (string p in ProcessList())
             {
-                List<string> procAsList = new List<string> { p };
-                f.Process = procAsList;
+                f.Process = new List<string> { p };
                 List<ObjectId> IdsToDelete = new List<ObjectId>();
                 foreach (Segment s in SearchForSegments(f, true))
                     IdsToDelete.Add(s.Id);
@@ -240,8 +238,7 @@ namespace DaldeRel
 
                 foreach (ObjectId del in IdsToDelete)
                 {
-                    BsonValue _id = new BsonValue(del);
-                    if (sDbCollection.DeleteFromCache(_id))
+                    if (sDbCollection.DeleteFromCache(del))
                         Log("Log to delete after " + time + " in process " + p + " with ID " + del, Level.DBG);
                 }
             }

@@ -133,7 +133,7 @@ namespace DaldeRel
         {
             DBCache.FillCacheIfEnabled();
             InternLog.Log("Cache function called", InternLog.Level.DBG);
-            var server = new[] { new Uri("http://localhost:" + "10079") };
+            var server = new[] { new Uri("http://localhost:10079") };
             var host = new ServiceHost(typeof(ValberaLs), server);
             host.AddServiceEndpoint(typeof(IValberaLs), new WebHttpBinding(), "").Behaviors.Add(new WebHttpBehavior());
             host.Open();

@@ -214,8 +214,7 @@ namespace DaldeRel
                 StreamReader sr = new StreamReader(json);
                 string sjson = sr.ReadToEnd();
 
-                T ret = JsonConvert.DeserializeObject<T>(sjson);
-                return ret;
+                return JsonConvert.DeserializeObject<T>(sjson);
             }
             catch (Exception e)
             {
@@ -298,8 +297,7 @@ namespace DaldeRel
             {
                 await AsyncCleanUp();
             });
-            MemoryStream returnValue = new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(1)));
-            return returnValue;
+            return new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(1)));
         }
         public Stream GetInfos()
         {
