@@ -15,8 +15,8 @@ namespace DaldeRel
             si.DisplayName = "Document Processor CORE3 Logserver";
             si.StartType = ServiceStartMode.Automatic;
 
-            //// This must be identical to the WindowsService.ServiceBase name
-            //// set in the constructor of WindowsService.cs
+            //// This must be identical to the ServiceBase name
+            //// set in the constructor of Program.cs
             si.ServiceName = "Document Processor CORE3 Logserver";
 
             this.Installers.Add(spi);

@@ -1,8 +1,5 @@
-using DaldeRel.Extentions;
-using LiteDB;
 using System;
 using System.IO;
-using System.Security.Cryptography;
 
 namespace DaldeRel.Extentions
 {
