@@ -46,8 +46,7 @@ namespace DaldeRel.Tests
                 using (var server = new LogServer(new Settings { PhpCgiPath = "/usr/bin/php-cgi", NginxPath = "/usr/sbin/nginx" }))
                 {
                     server.Start("Nginx server started");
-                    Assert.True(PhpCgiListens());
-                    Assert.True(File.Exists("/run/nginx.pid"));
+                    server.Until(() => PhpCgiListens() && File.Exists("/run/nginx.pid"), "php-cgi to listen and nginx to run");
 
                     Assert.True(server.Stop(), "the stop ends the process");
                     Assert.False(PhpCgiListens());
